@@ -1,0 +1,58 @@
+namespace Launcher.Core.Models;
+
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
+using System.Text.Json.Serialization;
+
+/// <summary>
+/// User-specific launch options for DayZ.
+/// </summary>
+public sealed record DayZUserLaunchOptions(
+    string PlayerName,
+    string ProfilesPath,
+    bool SkipIntro = true,
+    bool NoSplash = true,
+    bool NoPause = false,
+    bool Windowed = false,
+    bool Borderless = false,
+    bool DoLogs = false);
+
+/// <summary>
+/// Information about a Workshop mod that is subscribed or installed.
+/// </summary>
+public sealed record WorkshopInstalledMod(
+    string WorkshopId,
+    string Name,
+    string PreviewImageUrl,
+    string LocalPath,
+    long SizeBytes,
+    DateTimeOffset? LastChangedAt,
+    bool IsSubscribed,
+    bool IsInstalled);
+
+/// <summary>
+/// Result of Workshop mod cleanup operation.
+/// </summary>
+public sealed record WorkshopCleanupResult(
+    string WorkshopId,
+    bool Unsubscribed,
+    bool Deleted,
+    string Message);
+
+/// <summary>
+/// Workshop usage tracking record.
+/// </summary>
+public sealed record WorkshopUsageRecord(
+    string WorkshopId,
+    DateTimeOffset LastUsedAt,
+    int JoinCount,
+    IReadOnlyList<string> RecentServers);
+
+/// <summary>
+/// Paginated results for server listings.
+/// </summary>
+public sealed record PaginatedServers(
+    IReadOnlyList<ServerSummary> Items,
+    string? NextCursor,
+    int? TotalEstimate);
