@@ -3,6 +3,12 @@ using System.Text;
 
 namespace Launcher.Infrastructure;
 
+public enum LauncherDistribution
+{
+    Direct,
+    MicrosoftStore,
+}
+
 /// <summary>
 /// Detects whether the running launcher executable is MSIX-packaged (Microsoft
 /// Store / WindowsApps). Direct downloads are not packaged.

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace Launcher.Infrastructure;
 
@@ -81,7 +80,3 @@ public sealed class LauncherSettingsStore
         Changed?.Invoke();
     }
 }
-
-[JsonSerializable(typeof(LauncherSettings))]
-[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, WriteIndented = true)]
-public partial class LauncherSettingsJsonContext : JsonSerializerContext;

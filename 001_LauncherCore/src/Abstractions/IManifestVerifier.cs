@@ -5,7 +5,7 @@ namespace Launcher.Core.Abstractions;
 /// <summary>
 /// Reason carries the explanation shown or logged when Ok is false.
 /// </summary>
-public sealed record ManifestVerificationResult(bool Ok, string Reason);
+public sealed record ManifestVerificationResult(bool Ok, string? Reason = null);
 
 public interface IManifestVerifier
 {

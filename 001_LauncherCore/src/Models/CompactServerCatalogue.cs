@@ -413,6 +413,8 @@ public sealed partial class CompactServerCatalogue
             return index;
         }
 
+        public int Add(ref Utf8JsonReader reader) => Add(reader.GetString()!);
+
         public void TrimExcess()
         {
             var requested = CapacityWithUpdateHeadroom(_values.Count);

@@ -56,3 +56,27 @@ public sealed record PaginatedServers(
     IReadOnlyList<ServerSummary> Items,
     string? NextCursor,
     int? TotalEstimate);
+
+/// <summary>
+/// QueryPort is null when the server exposes no separate query port.
+/// </summary>
+public sealed record ServerEndpoint(
+    string Host,
+    int GamePort,
+    int? QueryPort);
+
+/// <summary>
+/// Endpoint is null for a server whose address is not known yet.
+/// </summary>
+public sealed record ServerSummary(
+    string Id,
+    string Name,
+    string State,
+    string Region,
+    string Map,
+    int Players,
+    int MaxPlayers,
+    ServerEndpoint? Endpoint,
+    bool Verified,
+    bool Modded,
+    int ModCount);
