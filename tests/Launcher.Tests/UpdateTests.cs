@@ -40,7 +40,7 @@ public sealed class UpdateTests : IDisposable
 
         var result = await Updater("1.10.0").CheckForUpdatesAsync();
 
-        Assert.Equal(new UpdateCheckResult(false, "1.10.0", "Notes", "http://127.0.0.1/linux.tar.gz", "1.10.0", null), result);
+        Assert.Equal(new UpdateCheckResult(false, "1.10.0", "Notes", "http://127.0.0.1/linux.tar.gz", "1.10.0", null!), result);
     }
 
     [Fact]
@@ -48,7 +48,7 @@ public sealed class UpdateTests : IDisposable
     {
         _respond = () => new HttpResponseMessage(HttpStatusCode.NotFound);
         var updater = Updater();
-        Assert.Equal(new UpdateCheckResult(false, null!, "No release metadata", null, "1.9.0", null), await updater.CheckForUpdatesAsync());
+        Assert.Equal(new UpdateCheckResult(false, null!, "No release metadata", null!, "1.9.0", null!), await updater.CheckForUpdatesAsync());
 
         _respond = () => new HttpResponseMessage(HttpStatusCode.InternalServerError);
         var failed = await updater.CheckForUpdatesAsync();
