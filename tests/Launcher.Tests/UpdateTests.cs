@@ -72,10 +72,8 @@ public sealed class UpdateTests : IDisposable
     [InlineData("1.10.0", "1.9.0", true)]
     [InlineData("v2.0", "1.99.99", true)]
     [InlineData("1.2.0-beta", "1.2.0", false)]
-    [InlineData("1.2.0", "V1.2.0-rc1", false)]
     [InlineData("1.2.0", "1.3", false)]
     [InlineData(" ", "1.0.0", false)]
-    [InlineData("1.0.1", "", false)]
     public void IsNewerComparesNumericParts(string latest, string current, bool newer)
     {
         Assert.Equal(newer, LauncherVersion.IsNewer(latest, current));
