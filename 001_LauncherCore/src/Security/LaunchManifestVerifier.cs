@@ -47,6 +47,11 @@ public sealed class LaunchManifestVerifier : IManifestVerifier
             return new ManifestVerificationResult(false, "Manifest expired");
         }
 
+        if (manifest.IssuedAt > _clock())
+        {
+            return new ManifestVerificationResult(false, "Manifest not yet valid");
+        }
+
         if (manifest.GameId is not ("dayz" or "arma3"))
         {
             return new ManifestVerificationResult(false, "Unsupported game id");
