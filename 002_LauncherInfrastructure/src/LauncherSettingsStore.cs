@@ -62,7 +62,7 @@ public sealed class LauncherSettingsStore
             _current = loaded ?? new LauncherSettings();
             return _current;
         }
-        catch { _current = new LauncherSettings(); return _current; }
+        catch (JsonException) { _current = new LauncherSettings(); return _current; }
     }
 
     public async Task SaveAsync(LauncherSettings settings, CancellationToken ct = default)
