@@ -25,7 +25,7 @@ public static class LauncherTrustedKeys
     }
 
     private static string? Metadata(string key) =>
-        typeof(LauncherTrustedKeys).Assembly.GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>()
+        typeof(LauncherTrustedKeys).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .FirstOrDefault(attribute => attribute.Key == key)?.Value;
 
     public static IReadOnlyDictionary<string, byte[]> ManifestPublicKeys { get; } =

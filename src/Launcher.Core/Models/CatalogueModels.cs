@@ -48,8 +48,7 @@ public static class CatalogueSearch
             {
                 // The indexer cannot miss here. In the Recent view, only ids present in
                 // recentRanks are ever enqueued.
-                var leftRank = recentRanks[left.Id];
-                var rankCompare = leftRank.CompareTo(recentRanks[right.Id]);
+                var rankCompare = recentRanks[left.Id].CompareTo(recentRanks[right.Id]);
                 if (rankCompare != 0)
                 {
                     return rankCompare;

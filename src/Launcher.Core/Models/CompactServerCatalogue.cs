@@ -240,7 +240,7 @@ public sealed partial class CompactServerCatalogue
         IReadOnlySet<string> favoriteIds,
         IReadOnlyList<string> recentIds,
         CatalogueFilter filter,
-        int maxResults = 400)
+        int maxResults = CatalogueSearch.DefaultMaxResults)
     {
         maxResults = Math.Max(1, maxResults);
         var term = search?.Trim() ?? string.Empty;
@@ -249,7 +249,7 @@ public sealed partial class CompactServerCatalogue
         var comparer = new EntryComparer(this, filter, favorites, recentRanks);
         // The queue's comparer is the negated sort order, so Dequeue removes the worst retained
         // candidate; the priority passed to Enqueue is only a tie-break key and is the same index.
-        var bestPresentationOrder = new PriorityQueue<int, int>(Comparer<int>.Create((left, right) => -comparer.Compare(left, right)));
+        var bestCandidates = new PriorityQueue<int, int>(Comparer<int>.Create((left, right) => -comparer.Compare(left, right)));
 
         for (var presentationOrder = 0; presentationOrder < _entries.Count; presentationOrder++)
         {
@@ -277,17 +277,17 @@ public sealed partial class CompactServerCatalogue
             if (filter.VerifiedOnly && (entry.Flags & VerifiedFlag) == 0) continue;
 
             // A bounded heap keeps the current best N candidates; its worst member is evicted only when a better one appears.
-            bestPresentationOrder.Enqueue(presentationOrder, presentationOrder);
+            bestCandidates.Enqueue(presentationOrder, presentationOrder);
             // At most maxResults items stay queued, so memory for filtering is bounded by
             // maxResults rather than by Count; maxResults below 1 has already been raised to 1.
-            if (bestPresentationOrder.Count > maxResults) bestPresentationOrder.Dequeue();
+            if (bestCandidates.Count > maxResults) bestCandidates.Dequeue();
         }
 
-        var orderedOrders = bestPresentationOrder.UnorderedItems.Select(item => item.Element).ToList();
+        var retainedOrders = bestCandidates.UnorderedItems.Select(item => item.Element).ToList();
         // UnorderedItems has no order, so the retained candidates are sorted again with the same
         // comparer before they are returned.
-        orderedOrders.Sort(comparer); // retained candidates only
-        return orderedOrders.Select(index => Materialize(_entries[index])).ToList();
+        retainedOrders.Sort(comparer);
+        return retainedOrders.Select(index => Materialize(_entries[index])).ToList();
     }
 
     /// <summary>
