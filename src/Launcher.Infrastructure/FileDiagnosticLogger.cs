@@ -1,4 +1,3 @@
-using Launcher.Core;
 using Launcher.Core.Abstractions;
 
 namespace Launcher.Infrastructure;

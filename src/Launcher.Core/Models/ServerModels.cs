@@ -1,10 +1,5 @@
 namespace Launcher.Core.Models;
 
-using System;
-using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations;
-using System.Text.Json.Serialization;
-
 /// <summary>
 /// User-specific launch options for DayZ.
 /// </summary>
