@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace Launcher.Core.Models;
 
-public sealed partial class CompactServerCatalogue
+public sealed class CompactServerCatalogue
 {
     private const int MaximumPreallocation = 1_000_000;
 
@@ -390,7 +390,7 @@ public sealed partial class CompactServerCatalogue
         public override string ToString() => IsGuid ? Guid.ToString("D") : Text;
     }
 
-    private sealed partial class StringPool
+    private sealed class StringPool
     {
         private readonly List<string> _values;
         private readonly Dictionary<string, int> _indexes;
